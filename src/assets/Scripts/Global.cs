@@ -1,0 +1,4 @@
+public static class GlobalRuntimeValues
+{
+    public static string roamingPath;
+}
