@@ -186,7 +186,7 @@ public static class Download
                     // Set our status
                     status.status = "Downloading: '" + file["path"] + "'...";
 
-                    string url = "https://raw.githubusercontent.com/telmelix/migblock-launcher-release/master/launcher/" + platform + "/" + file["path"];
+                    string url = GlobalRuntimeValues.githubRawAddress + "/telmelix/migblock-launcher-release/master/launcher/" + platform + "/" + file["path"];
 
                     downloadingFile = true;
                     // Download it boi
@@ -209,7 +209,7 @@ public static class Download
                     // Set our status
                     status.status = "Redownloading: '" + file["path"] + "'...";
 
-                    string url = "https://raw.githubusercontent.com/telmelix/migblock-launcher-release/master/launcher/" + platform + "/" + file["path"];
+                    string url = GlobalRuntimeValues.githubRawAddress + "/telmelix/migblock-launcher-release/master/launcher/" + platform + "/" + file["path"];
 
                     downloadingFile = true;
                     // Download it boi
@@ -310,7 +310,7 @@ public static class Download
         }
 
         // This obtains the SHA of the folder
-        string address = "https://api.github.com/repos/telmelix/migblock-launcher-release/contents/launcher";
+        string address = GlobalRuntimeValues.githubApiAddress + "/repos/telmelix/migblock-launcher-release/contents/launcher";
 
         // Prepare our client
         WebClient client = new WebClient();
@@ -334,7 +334,7 @@ public static class Download
         Debug.Log(treeSHA);
 
         // Return our request waaa
-        return "https://api.github.com/repos/telmelix/migblock-launcher-release/git/trees/" + treeSHA;
+        return GlobalRuntimeValues.githubApiAddress + "/repos/telmelix/migblock-launcher-release/git/trees/" + treeSHA;
     }
 
     // Returns how many of our known files we still need to download
@@ -387,7 +387,7 @@ public static class Download
         WebClient client = new WebClient();
 
         // Setup our version addy and check it
-        string versionAddress = "https://raw.githubusercontent.com/telmelix/migblock-launcher-release/master/launcher/version.text";
+        string versionAddress = GlobalRuntimeValues.githubRawAddress + "/telmelix/migblock-launcher-release/master/launcher/version.text";
         latestVersion = client.DownloadString(versionAddress);
         currentVersion = VersionHandling.GetCurrentInstalledVersion();
 

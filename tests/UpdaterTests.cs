@@ -1,0 +1,79 @@
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+public class UpdaterTests
+{
+    [Fact]
+    public void FirstInstallDownloadsTheReleaseAndStartsIt()
+    {
+        using Updater updater = new Updater();
+        updater.WriteRelease("1.0");
+        updater.Write("linux/data/maps/a.txt", "a");
+
+        string screen = updater.Run();
+
+        Assert.Equal("a", File.ReadAllText(updater.Installed("launcher/launcher/data/maps/a.txt")));
+        Assert.True(File.GetUnixFileMode(updater.Installed("launcher/launcher/migblock-launcher.x86_64")).HasFlag(UnixFileMode.UserExecute));
+        Assert.Contains("launcher started", screen);
+        Assert.Contains("% Downloading: 'data/maps/a.txt'...", screen);
+        Assert.Equal("1.0", File.ReadAllText(updater.Installed("cache/current_launcher_version.dat")));
+        Assert.Contains("\"data/maps/a.txt\":", File.ReadAllText(updater.Installed("cache/launcher-hash-cache.dat")));
+    }
+
+    [Fact]
+    public void UpdateDownloadsWhatChanged()
+    {
+        using Updater updater = new Updater();
+        updater.WriteRelease("1.0");
+        updater.Write("linux/a.txt", "old");
+        updater.Write("linux/b.txt", "same");
+        updater.Run();
+        updater.Write("version.text", "2.0");
+        updater.Write("linux/a.txt", "new");
+
+        string screen = updater.Run();
+
+        Assert.Equal("new", File.ReadAllText(updater.Installed("launcher/launcher/a.txt")));
+        Assert.Contains("Redownloading: 'a.txt'", screen);
+        Assert.DoesNotContain("b.txt", screen);
+        Assert.Equal("2.0", File.ReadAllText(updater.Installed("cache/current_launcher_version.dat")));
+    }
+
+    [Fact]
+    public void UpToDateLaunchesWithoutDownloading()
+    {
+        using Updater updater = new Updater();
+        updater.WriteRelease("1.0");
+        updater.Run();
+
+        string screen = updater.Run();
+
+        Assert.DoesNotContain("Downloading", screen);
+        Assert.Contains("launcher started", screen);
+    }
+
+    [Fact]
+    public void LogoTurnsBySpeedTimesDeltaTime()
+    {
+        RotateController logo = new RotateController { rotateSpeedOnX = 10.0f, rotateSpeedOnY = 20.0f, rotateSpeedOnZ = 30.0f };
+        Time.deltaTime = 0.5f;
+
+        typeof(RotateController).GetMethod("Update", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(logo, null);
+
+        Assert.Equal((5.0f, 10.0f, 15.0f), (logo.transform.eulerAngles.x, logo.transform.eulerAngles.y, logo.transform.eulerAngles.z));
+    }
+
+    [Fact]
+    public void NoVersionInstalledAndACorruptHashCacheReadsAsEmpty()
+    {
+        GlobalRuntimeValues.roamingPath = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(GlobalRuntimeValues.roamingPath + "/cache");
+        File.WriteAllText(GlobalRuntimeValues.roamingPath + "/cache/launcher-hash-cache.dat", "{corrupt");
+
+        Assert.Equal("No Version Installed", VersionHandling.GetCurrentInstalledVersion());
+        Assert.True(Download.CheckFilesOkay());
+    }
+}
