@@ -56,6 +56,43 @@ public class UpdaterTests
     }
 
     [Fact]
+    public void FileRemovedFromTheReleaseIsDeletedAndForgotten()
+    {
+        using Updater updater = new Updater();
+        updater.WriteRelease("1.0");
+        updater.Write("linux/old.txt", "old");
+        updater.Run();
+        updater.Write("version.text", "2.0");
+        File.Delete(Path.Combine(updater.release, "launcher/linux/old.txt"));
+
+        updater.Run();
+        string screen = updater.Run();
+
+        Assert.False(File.Exists(updater.Installed("launcher/launcher/old.txt")));
+        Assert.DoesNotContain("Missing Files!", screen);
+        Assert.DoesNotContain("Downloading", screen);
+        Assert.Contains("launcher started", screen);
+    }
+
+    [Fact]
+    public void CancelStopsTheDownloadAndQuits()
+    {
+        using Updater updater = new Updater();
+        updater.WriteRelease("1.0");
+        for (int i = 0; i < 300; i++)
+        {
+            updater.Write("linux/data/" + i + ".txt", "data");
+        }
+
+        string screen = updater.Run("Downloading");
+
+        Assert.Contains("Canceling...", screen);
+        Assert.DoesNotContain("launcher started", screen);
+        Assert.False(File.Exists(updater.Installed("cache/current_launcher_version.dat")));
+        Assert.NotEmpty(Directory.GetFiles(updater.Installed("launcher/launcher/data")));
+    }
+
+    [Fact]
     public void LogoTurnsBySpeedTimesDeltaTime()
     {
         RotateController logo = new RotateController { rotateSpeedOnX = 10.0f, rotateSpeedOnY = 20.0f, rotateSpeedOnZ = 30.0f };

@@ -167,7 +167,9 @@ public static class Download
 
             if (shouldStop)
             {
-                break;
+                // End the download here, keeping what we have
+                status.updating = false;
+                return;
             }
 
             // Check to see if it's a directory or not
@@ -251,6 +253,7 @@ public static class Download
                 status.status = "Deleting File: '" + path + "'...";
 
                 File.Delete(path);
+                RMHash(path.Remove(0, projectRoamingPath.Length));
             }
         }
 
