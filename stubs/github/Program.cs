@@ -16,6 +16,7 @@ while (true)
 {
     HttpListenerContext context = listener.GetContext();
     string[] parts = context.Request.Url.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
+    string file = Path.Combine(root, string.Join("/", parts.Skip(3)));
     byte[] body = null;
 
     // GET /repos/{owner}/{repo}/contents/{path}
@@ -44,9 +45,9 @@ while (true)
         }
     }
     // GET /{owner}/{repo}/{branch}/{path}
-    else if (parts.Length >= 4 && File.Exists(Path.Combine(root, string.Join("/", parts.Skip(3)))))
+    else if (File.Exists(file))
     {
-        body = File.ReadAllBytes(Path.Combine(root, string.Join("/", parts.Skip(3))));
+        body = File.ReadAllBytes(file);
     }
 
     context.Response.StatusCode = body == null ? 404 : 200;
