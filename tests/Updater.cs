@@ -11,7 +11,7 @@ public sealed class Updater : IDisposable
 {
     public readonly string home = Directory.CreateTempSubdirectory().FullName;
     public readonly string release = Directory.CreateTempSubdirectory().FullName;
-    private readonly Process github;
+    private Process github;
     private readonly int port;
 
     public Updater()
@@ -20,8 +20,20 @@ public sealed class Updater : IDisposable
         free.Start();
         port = ((IPEndPoint)free.LocalEndpoint).Port;
         free.Stop();
+        Serve();
+    }
+
+    // Starts the GitHub stand-in and waits until it serves
+    public void Serve()
+    {
         github = Start("github.dll", release, port.ToString());
         github.StandardOutput.ReadLine();
+    }
+
+    public void StopServing()
+    {
+        github.Kill();
+        github.WaitForExit();
     }
 
     public void Write(string path, string text)
@@ -43,8 +55,9 @@ public sealed class Updater : IDisposable
         return Path.Combine(home, ".migblock", path);
     }
 
-    // Runs the updater until it ends by itself; once a line shows clickOn, Cancel is clicked twice
-    public string Run(string clickOn = null)
+    // Runs the updater until it ends by itself; once a line shows clickOn, Cancel is clicked twice,
+    // or with stopServing the GitHub stand-in stops
+    public string Run(string clickOn = null, bool stopServing = false)
     {
         Process updater = Start("example.dll", "http://127.0.0.1:" + port);
         StringBuilder screen = new StringBuilder();
@@ -56,6 +69,11 @@ public sealed class Updater : IDisposable
                 if (clickOn != null && e.Data != null && e.Data.Contains(clickOn))
                 {
                     clickOn = null;
+                    if (stopServing)
+                    {
+                        StopServing();
+                        return;
+                    }
                     updater.StandardInput.Write("\n\n");
                     updater.StandardInput.Flush();
                 }

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Reflection;
+using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
 
@@ -42,6 +43,33 @@ public class UpdaterTests
     }
 
     [Fact]
+    public void FilesThatFailedToDownloadComeNextTime()
+    {
+        using Updater updater = new Updater();
+        updater.WriteRelease("1.0");
+        for (int i = 0; i < 300; i++)
+        {
+            updater.Write("linux/data/" + i + ".txt", "old");
+        }
+        updater.Run();
+        updater.Write("version.text", "2.0");
+        for (int i = 0; i < 300; i++)
+        {
+            updater.Write("linux/data/" + i + ".txt", "new");
+        }
+
+        updater.Run("Redownloading", stopServing: true);
+        updater.Serve();
+        updater.Run();
+
+        for (int i = 0; i < 300; i++)
+        {
+            Assert.Equal("new", File.ReadAllText(updater.Installed("launcher/launcher/data/" + i + ".txt")));
+        }
+        Assert.Equal("2.0", File.ReadAllText(updater.Installed("cache/current_launcher_version.dat")));
+    }
+
+    [Fact]
     public void UpToDateLaunchesWithoutDownloading()
     {
         using Updater updater = new Updater();
@@ -49,9 +77,12 @@ public class UpdaterTests
         updater.Run();
 
         string screen = updater.Run();
+        updater.StopServing();
+        string offline = updater.Run();
 
         Assert.DoesNotContain("Downloading", screen);
         Assert.Contains("launcher started", screen);
+        Assert.Contains("launcher started", offline);
     }
 
     [Fact]
@@ -89,6 +120,12 @@ public class UpdaterTests
         Assert.DoesNotContain("launcher started", screen);
         Assert.False(File.Exists(updater.Installed("cache/current_launcher_version.dat")));
         Assert.NotEmpty(Directory.GetFiles(updater.Installed("launcher/launcher/data")));
+    }
+
+    [Fact]
+    public void CommandThatPrintsMuchStillEnds()
+    {
+        Assert.True(Task.Run(() => BashInterface.RunCommand("seq 100000")).Wait(10000));
     }
 
     [Fact]

@@ -16,6 +16,7 @@ public static class BashInterface
             }
         };
         process.Start();
+        process.StandardOutput.ReadToEnd();
         process.WaitForExit();
     }
 

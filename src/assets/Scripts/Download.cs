@@ -21,6 +21,8 @@ public static class Download
 
     private static Dictionary<string, string> hashes = new Dictionary<string, string>();
     private static bool downloadingFile = false;
+    private static bool downloadFailed = false;
+    private static bool updateFailed = false;
     private static string platform;
     private static string treeSHA;
     public static string latestVersion;
@@ -200,8 +202,12 @@ public static class Download
                         Thread.Sleep(16);
                     }
 
-                    // That's it, save our hash
-                    SaveHash((string)file["path"], (string)file["sha"]);
+                    // That's it, save our hash if it came, else it is fetched again next time
+                    updateFailed |= downloadFailed;
+                    if (!downloadFailed)
+                    {
+                        SaveHash((string)file["path"], (string)file["sha"]);
+                    }
 
                     // And move one
                     status.downloadedFileCount++;
@@ -223,8 +229,12 @@ public static class Download
                         Thread.Sleep(16);
                     }
 
-                    // That's it, save our hash
-                    SaveHash((string)file["path"], (string)file["sha"]);
+                    // That's it, save our hash if it came, else it is fetched again next time
+                    updateFailed |= downloadFailed;
+                    if (!downloadFailed)
+                    {
+                        SaveHash((string)file["path"], (string)file["sha"]);
+                    }
 
                     // And move one
                     status.downloadedFileCount++;
@@ -242,7 +252,7 @@ public static class Download
         // Loop through our files in our working directory
         for (int i = 0; i < workingDirectoryFiles.Length; i++)
         {
-            string path = workingDirectoryFiles[i];
+            string path = workingDirectoryFiles[i].Replace(Path.DirectorySeparatorChar, '/');
 
             // Alright so it baiscly gets files, and the problem is we can't jsut remove the entire path because it also removes stuff after the relative path, so we have to find a better method of getting an individual file?
             // We gotta do this so we don't try to remove
@@ -265,7 +275,11 @@ public static class Download
             BashInterface.RunCommand("chmod 755 '" + (projectRoamingPath + "migblock-launcher.x86_64").Replace("'", "'\\''") + "'");
         }
 
-        SyncVersion();
+        // Record the version only once every file has come
+        if (!updateFailed)
+        {
+            SyncVersion();
+        }
         status.updating = false;
         canLaunch = true;
     }
@@ -291,6 +305,7 @@ public static class Download
     // When our file downloads
     private static void OnDownloadCompleted(object sender, AsyncCompletedEventArgs e)
     {
+        downloadFailed = e.Error != null;
         downloadingFile = false;
     }
 
@@ -350,7 +365,7 @@ public static class Download
         string[] workingDirectoryFiles = Directory.GetFiles(GlobalRuntimeValues.roamingPath + "/launcher/launcher/", "*", SearchOption.AllDirectories);
         for (int i = 0; i < workingDirectoryFiles.Length; i++)
         {
-            string path = workingDirectoryFiles[i];
+            string path = workingDirectoryFiles[i].Replace(Path.DirectorySeparatorChar, '/');
             path = path.Remove(0, targetDirlength);
             if (hashes.ContainsKey(path))
             {
@@ -391,7 +406,15 @@ public static class Download
 
         // Setup our version addy and check it
         string versionAddress = GlobalRuntimeValues.githubRawAddress + "/telmelix/migblock-launcher-release/master/launcher/version.text";
-        latestVersion = client.DownloadString(versionAddress);
+        try
+        {
+            latestVersion = client.DownloadString(versionAddress);
+        }
+        catch (WebException)
+        {
+            // No network, so launch what we have
+            return false;
+        }
         currentVersion = VersionHandling.GetCurrentInstalledVersion();
 
         Debug.Log(latestVersion + ":" + currentVersion);
