@@ -203,7 +203,6 @@ public static class Download
                     }
 
                     // That's it, save our hash if it came, else it is fetched again next time
-                    updateFailed |= downloadFailed;
                     if (!downloadFailed)
                     {
                         SaveHash((string)file["path"], (string)file["sha"]);
@@ -230,7 +229,6 @@ public static class Download
                     }
 
                     // That's it, save our hash if it came, else it is fetched again next time
-                    updateFailed |= downloadFailed;
                     if (!downloadFailed)
                     {
                         SaveHash((string)file["path"], (string)file["sha"]);
@@ -306,6 +304,7 @@ public static class Download
     private static void OnDownloadCompleted(object sender, AsyncCompletedEventArgs e)
     {
         downloadFailed = e.Error != null;
+        updateFailed |= downloadFailed;
         downloadingFile = false;
     }
 
