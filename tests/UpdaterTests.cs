@@ -12,13 +12,18 @@ public class UpdaterTests
         using Updater updater = new Updater();
         updater.WriteRelease("1.0");
         updater.Write("linux/data/maps/a.txt", "a");
+        // Enough files that the download lasts many frames of the screen
+        for (int i = 0; i < 50; i++)
+        {
+            updater.Write("linux/data/maps/" + i + ".txt", "map");
+        }
 
         string screen = updater.Run();
 
         Assert.Equal("a", File.ReadAllText(updater.Installed("launcher/launcher/data/maps/a.txt")));
         Assert.True(File.GetUnixFileMode(updater.Installed("launcher/launcher/migblock-launcher.x86_64")).HasFlag(UnixFileMode.UserExecute));
         Assert.Contains("launcher started", screen);
-        Assert.Contains("% Downloading: 'data/maps/a.txt'...", screen);
+        Assert.Matches("% Downloading: 'data/maps/[0-9a]+\\.txt'\\.\\.\\.", screen);
         Assert.Equal("1.0", File.ReadAllText(updater.Installed("cache/current_launcher_version.dat")));
         Assert.Contains("\"data/maps/a.txt\":", File.ReadAllText(updater.Installed("cache/launcher-hash-cache.dat")));
     }
