@@ -22,9 +22,9 @@ public class Display : MonoBehaviour
             updateDisplay.SetActive(true);
             launchingDisplay.SetActive(false);
 
-            int progress = (int)(((float)Download.status.downloadedFileCount / (float)Download.status.totalFilesToDownload) * 100.0f);
+            int progress = (int)((float)Download.status.downloadedFileCount / Download.status.totalFilesToDownload * 100.0f);
 
-            loadingBar.value = 0.0f + ((((float)progress) / 99.0f) * 1.0f);
+            loadingBar.value = progress / 99.0f;
             percentage.text = progress.ToString() + "%";
             status.text = Download.status.status;
         }
