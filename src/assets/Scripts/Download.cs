@@ -287,8 +287,8 @@ public static class Download
     {
 
         // Convert bytes to double
-        double bytesIn = double.Parse(e.BytesReceived.ToString());
-        double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
+        double bytesIn = e.BytesReceived;
+        double totalBytes = e.TotalBytesToReceive;
         double percentage = bytesIn / totalBytes * 100;
         status.downloadProgress = int.Parse(Math.Truncate(percentage).ToString());
 
@@ -466,7 +466,7 @@ public static class Download
         }
         catch (JsonException)
         {
-            loaded = null;
+            // A corrupt cache reads as empty
         }
         hashes = loaded ?? new Dictionary<string, string>();
     }
